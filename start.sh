@@ -18,7 +18,7 @@ url=$(setting POSLambdaUrl)
 mono "$root/stubs/POSEndpoint/bin/Debug/net48/POSEndpoint.exe" "$url" \
   "$(setting POSLambdaTokenHeaderKey)" "$(setting POSLambdaToken)" "$run/endpoint" &
 endpoint=$!
-trap 'kill $endpoint 2>/dev/null' EXIT
+trap 'kill $endpoint 2>/dev/null || true' EXIT
 
 echo "Service starting; watched folder: $(cd "$out" && realpath -m "$(setting WatchingFolderPath)")"
 echo "Event log: $run/eventlog; endpoint stand-in data: $run/endpoint"
