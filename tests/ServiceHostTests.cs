@@ -22,9 +22,6 @@ namespace POSGatewayService.Tests
         {
             using (var server = new TestServer())
             {
-                Directory.CreateDirectory(Path.Combine(_folder, "Exports"));
-                File.WriteAllText(Path.Combine(_folder, "Exports", "a.xml"), TestServer.Export("41", "2026-12-01", "host"));
-
                 Start(server, scanDelayInMinutes: 1);
                 var sync = Assert.Single(server.WaitFor("/sync", 1));
                 Assert.True(server.WaitFor("/ping", 2).Count >= 2);
@@ -41,9 +38,6 @@ namespace POSGatewayService.Tests
         {
             using (var server = new TestServer())
             {
-                Directory.CreateDirectory(Path.Combine(_folder, "Exports"));
-                File.WriteAllText(Path.Combine(_folder, "Exports", "a.xml"), TestServer.Export("42", "2026-12-01", "host"));
-
                 Start(server, scanDelayInMinutes: 0);
                 Func<string> logged = () => String.Concat(Directory.GetFiles(Path.Combine(_folder, "eventlog"), "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
                 TestServer.WaitUntil(() => logged().Contains("Business logic error"));
@@ -57,9 +51,14 @@ namespace POSGatewayService.Tests
 
         #region helper methods
 
+        /// <summary>
+        /// Runs the built service in a folder of its own, with one export waiting in its watched folder.
+        /// </summary>
         private void Start(TestServer server, int scanDelayInMinutes)
         {
             Directory.CreateDirectory(Path.Combine(_folder, "eventlog"));
+            Directory.CreateDirectory(Path.Combine(_folder, "Exports"));
+            File.WriteAllText(Path.Combine(_folder, "Exports", "a.xml"), TestServer.Export("41", "2026-12-01", "host"));
             foreach (var name in new[] { "POSGatewayService.exe", "Newtonsoft.Json.dll", "libadvapi32.so" })
             {
                 File.Copy(Path.Combine(TestServer.OutputFolder, name), Path.Combine(_folder, name));
