@@ -1,4 +1,3 @@
-using POSGatewayService.Helpers;
 using System;
 using System.IO;
 using System.Linq;
@@ -57,10 +56,12 @@ namespace POSGatewayService.Tests
                 service.ScanExistedFilesPeriodically();
 
                 Assert.Single(server.WaitFor("/sync", 1));
-                Assert.Equal(2, TestServer.InTemp(_id).Count);
-                string broken = TestServer.InTemp(_id).Single(f => !File.ReadAllText(f).EndsWith("</Transaction>"));
-                Assert.Contains(server.Reply, server.Logged());
-                Assert.Contains(server.Logged(), m => m.StartsWith("Error occured during fixing xml data for ") && m.Contains(Path.GetFileName(broken)));
+                var kept = TestServer.InTemp(_id);
+                Assert.Equal(2, kept.Count);
+                string broken = kept.Single(f => !File.ReadAllText(f).EndsWith("</Transaction>"));
+                var logged = server.Logged();
+                Assert.Contains(server.Reply, logged);
+                Assert.Contains(logged, m => m.StartsWith("Error occured during fixing xml data for ") && m.Contains(Path.GetFileName(broken)));
 
                 server.Status = 200;
                 service.ScanExistedFilesPeriodically();
