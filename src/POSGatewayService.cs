@@ -105,8 +105,13 @@ namespace POSGatewayService
             var serviceConfig = GetServiceConfig();
             var injectables = GetServiceInjectables();
 
-            // Config or injectables are null here if reading them failed. The resulting exception
-            // then comes out of Start and is logged by the catch below.
+            // Config or injectables are null here if reading them failed, and a stop was already
+            // requested, so nothing is built and RUNNING is not reported.
+            if (serviceConfig == null || injectables == null)
+            {
+                return;
+            }
+
             BusinessService = new BusinessService(serviceConfig, injectables);
             // RUNNING is reported before Start, so the first backlog scan and the first ping both
             // happen while the service already shows as running.

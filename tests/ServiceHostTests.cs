@@ -40,11 +40,12 @@ namespace POSGatewayService.Tests
             {
                 Start(server, scanDelayInMinutes: 0);
                 Func<string> logged = () => String.Concat(Directory.GetFiles(Path.Combine(_folder, "eventlog"), "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
-                TestServer.WaitUntil(() => logged().Contains("Business logic error"));
+                TestServer.WaitUntil(() => logged().Contains("Scan delay cannot be less than 1 minute"));
                 Stop();
 
                 Assert.Contains("Error occured during config reading", logged());
-                Assert.Contains("Scan delay cannot be less than 1 minute", logged());
+                Assert.DoesNotContain("Business logic error", logged());
+                Assert.DoesNotContain("SERVICE_RUNNING", _states);
                 Assert.Empty(server.WaitFor("/sync", 0));
             }
         }
