@@ -123,6 +123,29 @@ namespace POSGatewayService.Tests
             }
         }
 
+        [Fact]
+        public void AnExportStillBeingWrittenWaitsForTheNextScan()
+        {
+            using (var server = new TestServer())
+            using (var service = server.NewService(_watched))
+            {
+                service.StartWatching();
+
+                string export = TestServer.Export("4", "2026-12-01", _id);
+                using (var exporter = new StreamWriter(new FileStream(Path.Combine(_watched, "slow.xml"), FileMode.CreateNew, FileAccess.Write, FileShare.Read)))
+                {
+                    exporter.Write(export.Substring(0, 20));
+                    exporter.Flush();
+                    TestServer.WaitUntil(() => server.Logged().Count > 1);
+                    exporter.Write(export.Substring(20));
+                }
+                service.ScanExistedFilesPeriodically();
+
+                Assert.Equal(4, (int)Assert.Single(server.WaitFor("/sync", 1)).Body["TransNumber"]);
+                Assert.Empty(TestServer.InTemp(_id));
+            }
+        }
+
         #endregion
 
         #region health check

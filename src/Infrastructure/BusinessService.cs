@@ -175,10 +175,18 @@ namespace POSGatewayService.Infrastructure
         private void FileRenamedOrCreated(object sender, FileSystemEventArgs fileEvent)
         {
             // Runs on a watcher thread. The file is moved before sending so the send works from
-            // the Temp copy.
-            var tempFilePath = MoveFileToTempFolder(fileEvent.FullPath);
+            // the Temp copy. A file that can't be moved yet is logged and left in place, for the
+            // next scan if it is at the top level.
+            try
+            {
+                var tempFilePath = MoveFileToTempFolder(fileEvent.FullPath);
 
-            SyncFileWithDB(tempFilePath);
+                SyncFileWithDB(tempFilePath);
+            }
+            catch (Exception ex)
+            {
+                _serviceInjectables.Logger.WriteEntry(ex.Message, EventLogEntryType.Error);
+            }
         }
 
         /// <summary>
@@ -195,8 +203,10 @@ namespace POSGatewayService.Infrastructure
             var fileName = System.IO.Path.GetRandomFileName() + Path.GetExtension(filePath);
             var tempFilePath = tempFolderPath + @"\" + fileName;
 
-            // Copies, then deletes. If the delete throws, the Temp copy remains and the exception
+            // Copies, then deletes. A file that its writer still holds open fails the exclusive open
+            // and is not copied. If the delete throws, the Temp copy remains and the exception
             // reaches the caller.
+            using (File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.None)) { }
             System.IO.File.Copy(filePath, tempFilePath);
             System.IO.File.Delete(filePath); // cause no need anymore
 
