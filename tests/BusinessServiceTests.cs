@@ -73,6 +73,25 @@ namespace POSGatewayService.Tests
         }
 
         [Fact]
+        public void AFailedPassIsLoggedByTheNextOne()
+        {
+            using (var server = new TestServer())
+            {
+                var service = server.NewService(_watched, scanDelayInMinutes: 1);
+                string held = Path.Combine(_watched, "held.xml");
+                using (new FileStream(held, FileMode.CreateNew, FileAccess.Write, FileShare.Read))
+                {
+                    Assert.ThrowsAny<IOException>(() => service.ScanExistedFilesPeriodically());
+
+                    // The pass a minute later fails on the same file.
+                    TestServer.WaitUntil(() => server.Logged().Count > 0, 90);
+                    Assert.Contains(server.Logged(), m => m.Contains("held.xml"));
+                }
+                File.Delete(held);
+            }
+        }
+
+        [Fact]
         public void ParsingRules()
         {
             using (var server = new TestServer())

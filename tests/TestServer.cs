@@ -71,9 +71,9 @@ namespace POSGatewayService.Tests
 
         /// <summary>
         /// A BusinessService with this server as its endpoint, logging to an event log of its own.
-        /// Both timers are long, so that each test drives its passes itself.
+        /// Both timers are long by default, so that each test drives its passes itself.
         /// </summary>
-        public BusinessService NewService(string watchedFolder)
+        public BusinessService NewService(string watchedFolder, int scanDelayInMinutes = 60)
         {
             // Only the first eight characters of a log name tell logs apart.
             string source = Guid.NewGuid().ToString("N");
@@ -82,7 +82,7 @@ namespace POSGatewayService.Tests
             var config = new ServiceConfig
             {
                 WatchingFolderPath = watchedFolder,
-                ScanDelayInMinutes = 60,
+                ScanDelayInMinutes = scanDelayInMinutes,
                 HealthCheckDelayInSeconds = 3600,
                 LocationId = LocationId,
                 ClientKey = ClientKey,

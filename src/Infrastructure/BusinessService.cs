@@ -74,16 +74,24 @@ namespace POSGatewayService.Infrastructure
         /// </summary>
         public void ScanExistedFilesPeriodically()
         {
-            // A file is moved before any send, so a failed send leaves it in Temp for the next
-            // pass.
-            MoveAllFilesToTempFolder();
+            try
+            {
+                // A file is moved before any send, so a failed send leaves it in Temp for the next
+                // pass.
+                MoveAllFilesToTempFolder();
 
-            SyncAllFilesWithDB();
-
-            // Each pass schedules the next one when it finishes. For example, ScanDelayInMinutes 5
-            // gives a pass every 5 minutes plus the duration of the pass itself.
-            TimeSpan delay = TimeSpan.FromMinutes(_serviceConfig.ScanDelayInMinutes);
-            Task.Delay(delay).ContinueWith(t => ScanExistedFilesPeriodically());
+                SyncAllFilesWithDB();
+            }
+            finally
+            {
+                // Each pass schedules the next one when it finishes, even one that failed. A failed
+                // scheduled pass is logged here; a failed first pass reaches OnStart. For example,
+                // ScanDelayInMinutes 5 gives a pass every 5 minutes plus the duration of the pass
+                // itself.
+                TimeSpan delay = TimeSpan.FromMinutes(_serviceConfig.ScanDelayInMinutes);
+                Task.Delay(delay).ContinueWith(t => ScanExistedFilesPeriodically())
+                    .ContinueWith(t => _serviceInjectables.Logger.WriteEntry(t.Exception.InnerException.Message, EventLogEntryType.Error), TaskContinuationOptions.OnlyOnFaulted);
+            }
         }
 
         /// <summary>
