@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace POSGatewayService.Tests
@@ -161,6 +163,30 @@ namespace POSGatewayService.Tests
                 service.ScanExistedFilesPeriodically();
 
                 Assert.Equal(4, (int)Assert.Single(server.WaitFor("/sync", 1)).Body["TransNumber"]);
+                Assert.Empty(TestServer.InTemp(_id));
+            }
+        }
+
+        [Fact]
+        public void AScanWhileTheWatcherSendsAnExportSendsItOnce()
+        {
+            string staging = TestServer.NewFolder();
+            using (var server = new TestServer())
+            using (var service = server.NewService(_watched))
+            {
+                service.StartWatching();
+                server.Gate.Reset();
+                File.WriteAllText(Path.Combine(staging, "a.xml"), TestServer.Export("9", "2026-12-01", _id));
+                File.Move(Path.Combine(staging, "a.xml"), Path.Combine(_watched, "a.xml"));
+                server.WaitFor("/sync", 1);
+
+                // The scan starts while the watcher's send waits for its reply.
+                var scan = Task.Run(() => service.ScanExistedFilesPeriodically());
+                Thread.Sleep(1000);
+                server.Gate.Set();
+                scan.Wait();
+
+                Assert.Single(server.WaitFor("/sync", 1));
                 Assert.Empty(TestServer.InTemp(_id));
             }
         }

@@ -31,6 +31,10 @@ namespace POSGatewayService.Tests
         public int Status { get; set; } = 200;
         public string Reply { get; set; } = "OK";
         public string LogName { get; private set; }
+        /// <summary>
+        /// While reset, each request is kept but not answered.
+        /// </summary>
+        public ManualResetEventSlim Gate { get; } = new ManualResetEventSlim(true);
         public static readonly string OutputFolder = Path.GetDirectoryName(typeof(TestServer).Assembly.Location);
 
         private readonly HttpListener _listener = new HttpListener();
@@ -169,6 +173,7 @@ namespace POSGatewayService.Tests
                     };
                     lock (_requests) _requests.Add(request);
                 }
+                Gate.Wait();
 
                 var reply = System.Text.Encoding.UTF8.GetBytes(Reply);
                 context.Response.StatusCode = Status;
@@ -179,6 +184,7 @@ namespace POSGatewayService.Tests
 
         public void Dispose()
         {
+            Gate.Set();
             _listener.Close();
         }
 

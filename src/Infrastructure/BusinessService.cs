@@ -37,6 +37,12 @@ namespace POSGatewayService.Infrastructure
         private readonly ServiceConfig _serviceConfig;
         private readonly ServiceInjectables _serviceInjectables;
         private readonly HttpClient _httpClient;
+
+        /// <summary>
+        /// Taken by a scan pass and by a watcher event, so that they never move or send the same
+        /// file at once
+        /// </summary>
+        private readonly object _filesLock = new object();
         #endregion
 
         #region ctor
@@ -76,11 +82,14 @@ namespace POSGatewayService.Infrastructure
         {
             try
             {
-                // A file is moved before any send, so a failed send leaves it in Temp for the next
-                // pass.
-                MoveAllFilesToTempFolder();
+                lock (_filesLock)
+                {
+                    // A file is moved before any send, so a failed send leaves it in Temp for the next
+                    // pass.
+                    MoveAllFilesToTempFolder();
 
-                SyncAllFilesWithDB();
+                    SyncAllFilesWithDB();
+                }
             }
             finally
             {
@@ -183,13 +192,19 @@ namespace POSGatewayService.Infrastructure
         private void FileRenamedOrCreated(object sender, FileSystemEventArgs fileEvent)
         {
             // Runs on a watcher thread. The file is moved before sending so the send works from
-            // the Temp copy. A file that can't be moved yet is logged and left in place, for the
-            // next scan if it is at the top level.
+            // the Temp copy. A file that a scan took first is skipped. One that can't be moved yet
+            // is logged and left in place, for the next scan if it is at the top level.
             try
             {
-                var tempFilePath = MoveFileToTempFolder(fileEvent.FullPath);
+                lock (_filesLock)
+                {
+                    if (!File.Exists(fileEvent.FullPath))
+                        return;
 
-                SyncFileWithDB(tempFilePath);
+                    var tempFilePath = MoveFileToTempFolder(fileEvent.FullPath);
+
+                    SyncFileWithDB(tempFilePath);
+                }
             }
             catch (Exception ex)
             {
