@@ -406,9 +406,9 @@ namespace POSGatewayService.Infrastructure
         {
             var ex = e.GetException();
 
-            // Rethrows the watcher's error on the thread that raised the event. Nothing in this
-            // class catches it.
-            throw ex;
+            // Logs the watcher's error, such as a buffer overflow. Top-level files whose events
+            // were lost are taken by the next scan.
+            _serviceInjectables.Logger.WriteEntry(ex.Message, EventLogEntryType.Error);
         }
         #endregion
 
