@@ -131,11 +131,14 @@ namespace POSGatewayService.Infrastructure
                 // Sets TLS 1.2 process-wide before each request.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                var response = _httpClient.SendAsync(message).Result;
-                if (!response.IsSuccessStatusCode)
+                using (message)
+                using (var response = _httpClient.SendAsync(message).Result)
                 {
-                    string error = response.Content.ReadAsStringAsync().Result;
-                    throw new Exception(error);
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        string error = response.Content.ReadAsStringAsync().Result;
+                        throw new Exception(error);
+                    }
                 }
             }
             catch (Exception ex)
@@ -279,11 +282,14 @@ namespace POSGatewayService.Infrastructure
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                var response = _httpClient.SendAsync(message).Result;
-                if (!response.IsSuccessStatusCode)
+                using (message)
+                using (var response = _httpClient.SendAsync(message).Result)
                 {
-                    string error = response.Content.ReadAsStringAsync().Result;
-                    throw new Exception(error);
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        string error = response.Content.ReadAsStringAsync().Result;
+                        throw new Exception(error);
+                    }
                 }
 
                 // Deleted only after a success status. Any failure leaves the file in Temp for the
